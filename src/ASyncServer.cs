@@ -150,10 +150,9 @@ namespace SocketLibrary
             
             if (!m_Active && WorkerSockets.Count != 0) {
                 m_Active = true;
-                int i = 0;
                 try
                 {
-                    while (i != WorkerSockets.Count)
+                    foreach (int i in new List<int>(WorkerSockets.Keys))
                     {
                         IpData ip = m_IpData[RemoteIP(WorkerSockets[i].socket)];
                         if (ip.IsIPBanned())
@@ -168,7 +167,6 @@ namespace SocketLibrary
                             WorkerSockets[i].socket.Shutdown(SocketShutdown.Both);
                             passClientDisconnected(i);
                         }
-                        i++;
                     }
                 }
                 catch { };
@@ -193,7 +191,7 @@ namespace SocketLibrary
             try
             {
                 IpData ip = m_IpData[RemoteIP(WorkerSockets[index].socket)];
-                ip.Sockets.Remove(WorkerSockets[index]);
+                ip.Sockets.Remove(WorkerSockets[index].socket);
                 ip.CurrentConnections--;
 
                 if (!m_OpenClients.Contains(index))
@@ -261,6 +259,7 @@ namespace SocketLibrary
             else
             {
                 Iphost = new IpData(this);
+                Iphost.Sockets.Add(returnSocket);
                 Iphost.CurrentConnections++;
                 Iphost.AddConnectAttempt(CurrentCycle);
                 m_IpData.Add(remoteIP, Iphost);

@@ -154,10 +154,11 @@ namespace SocketLibrary
 		private Byte[]		m_TempBuffer	= new Byte[0];
 		private Timer		m_Timer         = new Timer();
 
-		private SocketClient()
+		public SocketClient()
 		{
 			m_SocketConnected = new AsyncCallback(SocketConnected);
 			m_SocketDataArrival = new AsyncCallback(SocketDataArrival);
+			StartTimerThread();
 		}
 
 		public void Connect(String server, Int32 port)
@@ -222,8 +223,18 @@ namespace SocketLibrary
 			m_Socket.Close();
 		}
 
-		private void SocketConnected(Object o)
+		private void SocketConnected(IAsyncResult asyn)
 		{
+			try
+			{
+				m_Socket.EndConnect(asyn);
+			}
+			catch(SocketException se) 
+			{
+				passDisconnected(m_Socket);
+				passSocketException(se);
+				return;
+			}
 			// The first receive is posted before subscribers are told of the connection, so
 			// reading is already under way while their handlers run.
 			WaitForData();
