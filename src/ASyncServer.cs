@@ -352,6 +352,8 @@ namespace SocketLibrary
             
             if (ip.IsIPBanned())
             {
+                try { theSockId.socket.Shutdown(SocketShutdown.Both); }
+                catch { }
                 passClientDisconnected(theSockId.index);
                 return;
             }
