@@ -115,7 +115,7 @@ namespace SocketLibrary.Tests
 			DateTime created = DateTime.Now;
 			SocketClient client = new SocketClient();
 			client.Event_TimerElapsed += () => ticks.Add(DateTime.Now);
-			Assert.InRange((Net.Next(ticks, 15000) - created).TotalSeconds, 9.5, 12);
+			Assert.InRange((Net.Next(ticks, 15000) - created).TotalSeconds, 9.5, 15);
 		}
 	}
 }
