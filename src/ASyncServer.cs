@@ -190,14 +190,18 @@ namespace SocketLibrary
 
             try
             {
-                IpData ip = m_IpData[RemoteIP(WorkerSockets[index].socket)];
-                ip.Sockets.Remove(WorkerSockets[index].socket);
-                ip.CurrentConnections--;
-
-                if (!m_OpenClients.Contains(index))
+                lock (lockWorkers)
                 {
-                    m_OpenClients.Add(index);
-                    WorkerSockets.Remove(index);
+                    IpData ip = m_IpData[RemoteIP(WorkerSockets[index].socket)];
+                    ip.Sockets.Remove(WorkerSockets[index].socket);
+                    WorkerSockets[index].socket.Close();
+                    ip.CurrentConnections--;
+
+                    if (!m_OpenClients.Contains(index))
+                    {
+                        m_OpenClients.Add(index);
+                        WorkerSockets.Remove(index);
+                    }
                 }
 
                 Debug.Print("client #{0} has disconnected.", index);
@@ -281,25 +285,31 @@ namespace SocketLibrary
         {
             try
             {
-                int index = CreateClient(asyn);
+                int index;
+                lock (lockWorkers) index = CreateClient(asyn);
                 Debug.Print("Local End Point: {0}", WorkerSockets[index].socket.LocalEndPoint.ToString());
                 if (index == -1)
                     return;
                 SocketPacket theSocPkt = new SocketPacket(WorkerSockets[index].socket, index);
                 WaitForData(theSocPkt);
 
-                //Let the server know a client has connected successfully
-                passClientConnected(index);
+                //Let the server know a client has connected successfully, unless it was refused
+                if (WorkerSockets.ContainsKey(index))
+                    passClientConnected(index);
                 m_MainSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
             }
             catch (ObjectDisposedException)
             {
             }
-            catch (SocketException)
+            catch (SocketException se)
             {
+                passSocketException(se);
+                m_MainSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                passError(ex);
+                m_MainSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
             }
         }
         public void WaitForData(SocketPacket sckPck)
@@ -312,16 +322,21 @@ namespace SocketLibrary
             {
                 if (MaxConnectionsPacket != null)
                 {
-                    sckPck.socket.Send(MaxConnectionsPacket);
+                    try { sckPck.socket.Send(MaxConnectionsPacket); }
+                    catch { }
                 }               
-                sckPck.socket.Shutdown(SocketShutdown.Both);
+                try { sckPck.socket.Shutdown(SocketShutdown.Both); }
+                catch { }
                 passClientDisconnected(sckPck.index);
+                return;
             }
 
             if (client.IsIPBanned())
             {
-                sckPck.socket.Shutdown(SocketShutdown.Both);
+                try { sckPck.socket.Shutdown(SocketShutdown.Both); }
+                catch { }
                 passClientDisconnected(sckPck.index);
+                return;
             }
 
             try
@@ -403,11 +418,12 @@ namespace SocketLibrary
             theSockId.tempbuffer = dataBuffer;
             int pLen = 0;
 
-            if (theSockId.tempbuffer.Length > 3)
+            if (theSockId.tempbuffer.Length > Math.Max(3, m_LenStart + 1))
                 pLen = BitConverter.ToInt16(theSockId.tempbuffer, m_LenStart);
             else
             {
                 passDataReceived(theSockId.socket, theSockId.index, theSockId.tempbuffer, ip);
+                theSockId.tempbuffer = new byte[0];
                 theSockId.databuffer = new byte[512];
                 WaitForData(theSockId);
                 return;
@@ -427,7 +443,7 @@ namespace SocketLibrary
                 Array.Resize(ref theSockId.tempbuffer, theSockId.tempbuffer.Length - pLen);
                 passDataReceived(theSockId.socket, theSockId.index, portion, ip);
 
-                if (theSockId.tempbuffer.Length > 3)
+                if (theSockId.tempbuffer.Length > Math.Max(3, m_LenStart + 1))
                     pLen = BitConverter.ToInt16(theSockId.tempbuffer, m_LenStart);
             }
             theSockId.databuffer = new byte[512];

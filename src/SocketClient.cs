@@ -294,14 +294,15 @@ namespace SocketLibrary
 			Array.Resize(ref m_TempBuffer, m_TempBuffer.Length+received);
 			Array.Copy(m_Buffer, 0, m_TempBuffer, iLast, received);
 			Int32 iLen = 0;
-			// At least four bytes are needed to read the length at the default LenStart of 2;
-			// shorter data is passed up as it stands, without being removed from m_TempBuffer, and
+			// At least four bytes, and LenStart + 2 when LenStart is larger, are needed to read the
+			// length; shorter data is passed up as it stands, taken out of m_TempBuffer, and
 			// reading resumes.
-			if (m_TempBuffer.Length > 3) 
+			if (m_TempBuffer.Length > Math.Max(3, m_LenStart + 1)) 
 				iLen = BitConverter.ToInt16(m_TempBuffer, m_LenStart); 
 			else
 			{
 				passDataReceived(m_Socket,m_TempBuffer);
+				m_TempBuffer = new Byte[0];
 				m_Buffer = new Byte[512];
 				WaitForData();
 				return;
@@ -318,7 +319,7 @@ namespace SocketLibrary
 				Array.Copy(m_TempBuffer, iLen, m_TempBuffer, 0, m_TempBuffer.Length-iLen);
 				Array.Resize(ref m_TempBuffer, m_TempBuffer.Length-iLen);
 				passDataReceived(m_Socket, Data);
-				if (m_TempBuffer.Length > 3)
+				if (m_TempBuffer.Length > Math.Max(3, m_LenStart + 1))
 				{
 					iLen = BitConverter.ToInt16(m_TempBuffer, m_LenStart); 
 					if (!IsValidLength(iLen)) return;

@@ -68,8 +68,14 @@ namespace SocketLibrary.Tests
 			byte[] word = Net.Packet("word");
 			server.Send(word[..3]);
 			Assert.Equal(word[..3], Net.Next(m_Data));
-			server.Send(word[3..]);
+			server.Send(word[..5]);
+			Thread.Sleep(100);
+			server.Send(word[5..]);
 			Assert.Equal(word, Net.Next(m_Data));
+			m_Client.LenStart = 4;
+			server.Send(new byte[5]);
+			Assert.Equal(new byte[5], Net.Next(m_Data));
+			m_Client.LenStart = 2;
 			server.Send([.. Net.Packet("one"), .. Net.Packet("two")]);
 			Assert.Equal(Net.Packet("one"), Net.Next(m_Data));
 			Assert.Equal(Net.Packet("two"), Net.Next(m_Data));

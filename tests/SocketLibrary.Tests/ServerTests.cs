@@ -59,6 +59,12 @@ namespace SocketLibrary.Tests
 			using Socket third = Net.Connect(47103);
 			Assert.Equal(0, Net.Next(m_Connected));
 			Assert.Equal(third.LocalEndPoint, m_Server.WorkerSockets[0].socket.RemoteEndPoint);
+
+			m_Server.Event_ClientConnected += index => throw new InvalidOperationException();
+			using Socket fourth = Net.Connect(47103);
+			Assert.Equal(2, Net.Next(m_Connected));
+			using Socket fifth = Net.Connect(47103);
+			Assert.Equal(3, Net.Next(m_Connected));
 		}
 
 		[Fact]
@@ -98,6 +104,8 @@ namespace SocketLibrary.Tests
 			Assert.True(SpinWait.SpinUntil(() => worker.lastActive != accepted, Net.Wait));
 			client.Send(new byte[] { 1, 2, 3 });
 			Assert.Equal(new byte[] { 1, 2, 3 }, Net.Next(m_Packets));
+			client.Send(Net.Packet("next"));
+			Assert.Equal(Net.Packet("next"), Net.Next(m_Packets));
 			Assert.Empty(m_Packets);
 		}
 
@@ -114,8 +122,10 @@ namespace SocketLibrary.Tests
 			Assert.Equal(2, ip.CurrentConnections);
 			Assert.Equal(new object[] { m_Server.WorkerSockets[0].socket, kept }, ip.Sockets.ToArray());
 
+			Socket gone = m_Server.WorkerSockets[0].socket;
 			first.Close();
 			Assert.Equal(0, Net.Next(m_Disconnected));
+			Assert.True(gone.SafeHandle.IsClosed);
 			Assert.Equal(1, ip.CurrentConnections);
 			Assert.Equal(new object[] { kept }, ip.Sockets.ToArray());
 		}
@@ -131,6 +141,7 @@ namespace SocketLibrary.Tests
 			using Socket second = Net.Connect(47107);
 			Assert.Equal(Net.Packet("full"), Net.ReadToClose(second));
 			Assert.Equal(1, Net.Next(m_Disconnected));
+			Assert.False(m_Connected.TryTake(out _, 200));
 			Assert.True(m_Server.WorkerSockets.ContainsKey(0));
 		}
 
