@@ -296,21 +296,20 @@ namespace SocketLibrary
                 //Let the server know a client has connected successfully, unless it was refused
                 if (WorkerSockets.ContainsKey(index))
                     passClientConnected(index);
-                m_MainSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
             }
             catch (ObjectDisposedException)
             {
+                return;
             }
             catch (SocketException se)
             {
                 passSocketException(se);
-                m_MainSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
             }
             catch (Exception ex)
             {
                 passError(ex);
-                m_MainSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
             }
+            m_MainSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
         }
         public void WaitForData(SocketPacket sckPck)
         {
