@@ -132,7 +132,7 @@ namespace SocketLibrary
 			if (Event_TimerElapsed != null) Event_TimerElapsed();
 		}
 
-		private void PassConnected(Socket sock)
+		private void passConnected(Socket sock)
 		{
 			if (Event_ClientConnected != null) Event_ClientConnected(sock);
 		}
@@ -238,7 +238,7 @@ namespace SocketLibrary
 			// The first receive is posted before subscribers are told of the connection, so
 			// reading is already under way while their handlers run.
 			WaitForData();
-			PassConnected(m_Socket);
+			passConnected(m_Socket);
 		}
 
 		private void WaitForData()
@@ -343,15 +343,13 @@ namespace SocketLibrary
 		private System.Net.IPAddress ResolveIp(String server)
 		{
 			System.Net.IPHostEntry IpEntry = System.Net.Dns.GetHostEntry(server); 
-			System.Net.IPAddress IpAddress; 
 			foreach(System.Net.IPAddress IpSelect in IpEntry.AddressList) 
 			{
-				IpAddress = IpSelect;
-				if(IpAddress.AddressFamily == AddressFamily.InterNetwork) 
+				if(IpSelect.AddressFamily == AddressFamily.InterNetwork) 
 				{ 
 					// Returns the first IPv4 address in DNS order as a new IPAddress built from
 					// its bytes.
-					return new System.Net.IPAddress(IpAddress.GetAddressBytes());
+					return new System.Net.IPAddress(IpSelect.GetAddressBytes());
 				}
 			}
 			return null;
