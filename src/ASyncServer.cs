@@ -121,8 +121,8 @@ namespace SocketLibrary
 
                 passSocketInformation("Server listening on port {0}", port);
 
-                ThreadStart m_ThreadStart = new ThreadStart(this.StartTimer);
-                m_Thread = new Thread(m_ThreadStart);
+                ThreadStart threadStart = new ThreadStart(this.StartTimer);
+                m_Thread = new Thread(threadStart);
                 m_Thread.Start();
             }
             catch (SocketException se) { passSocketException(se); }
