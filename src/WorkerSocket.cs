@@ -1,6 +1,6 @@
 /*
- * Bundles a socket with the time it last sent data, the IpData of its address and its index in
- * that address's queue, so idle sockets can be found and traced back to their address.
+ * Bundles a socket with the time it last sent data, the IpData of its address and its index among
+ * the server's clients, so idle sockets can be found and traced back to their address.
  */
 using System;
 using System.Net.Sockets;
@@ -20,8 +20,8 @@ namespace SocketLibrary
 		/// <param name="lastActive">The Last time the <see cref="Socket" /> sent
 		/// data.</param>
 		/// <param name="ip">The IP of the <see cref="Socket" />.</param>
-		/// <param name="index">The index of the <see cref="Socket" /> in the IP
-		/// queue.</param>
+		/// <param name="index">The index of the <see cref="Socket" /> among the
+		/// server's clients.</param>
 		public WorkerSocket(Socket sck, DateTime lastActive, IpData ip, int index)
 		{
 			this.socket = sck;
@@ -44,7 +44,7 @@ namespace SocketLibrary
 		/// </summary>
 		public IpData ip;
 		/// <summary>
-		/// Thee index of the <see cref="Socket" /> in the IP queue.
+		/// The index of the <see cref="Socket" /> among the server's clients.
 		/// </summary>
 		public int index;
 	}
